@@ -163,7 +163,7 @@ internal sealed class MainForm : Form
         links.Controls.Add(Link("Hide this window (it keeps sending)", HideWindow));
         var version = new Label
         {
-            Text = $"Version {Program.Version} (build {Program.Build}). The X only minimises it. To stop it, choose Quit on the fox by the clock.",
+            Text = $"Version {AppInfo.Version} (build {AppInfo.Build}). The X only minimises it. To stop it, choose Quit on the fox by the clock.",
             Location = new Point(24, 788),
             AutoSize = true,
             ForeColor = Muted,

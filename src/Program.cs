@@ -15,7 +15,8 @@ static class Program
         if (test)
         {
             // Attach to the parent's console for any diagnostic command, so the output appears there.
-            AttachConsole(-1);
+            // Mono has no kernel32: there the output already goes to the console it was started from.
+            try { AttachConsole(-1); } catch (EntryPointNotFoundException) { }
             Console.OutputEncoding = System.Text.Encoding.UTF8;
             Console.WriteLine();
             try

@@ -252,7 +252,7 @@ internal static class Web
         /// 32768, 65536, 98304 and then 100000. An empty body reports nothing and is marked Done at
         /// once.
         /// </summary>
-        protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken token)
+        private async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken token)
         {
             byte[] buffer = new byte[32 * 1024];
             for (int at = 0; at < data.Length;)
