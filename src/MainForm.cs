@@ -178,7 +178,9 @@ internal sealed class MainForm : Form
         // takes what is left beside it.
         FitNickButton();
         _nick.SizeChanged += (_, _) => FitNickButton();
-        DpiChanged += (_, _) => BeginInvoke(FitNickButton);   // reflow after Windows settles the pixel size
+        // Mono's Windows Forms has no DpiChanged (nor its event args): there the pixel size never changes.
+        try { FollowDpi(); } catch (TypeLoadException) { }
+        void FollowDpi() => DpiChanged += (_, _) => BeginInvoke(FitNickButton);   // reflow after Windows settles the pixel size
 
         _nickMsg.Text = NickHint;
 
@@ -277,7 +279,7 @@ internal sealed class MainForm : Form
         var want = TextRenderer.MeasureText(_saveNick.Text, _saveNick.Font);
         // At least as tall as the field. Under larger type, the text height plus 14 logical pixels
         // of padding wins.
-        int h = Math.Max(_nick.Height, want.Height + LogicalToDeviceUnits(14));
+        int h = Math.Max(_nick.Height, want.Height + (int)(14 * AutoScaleFactor.Height));
         _saveNick.Height = h;
         // Centres the button on the field: a button 6 pixels taller than the field sits 3 above
         // its top.
@@ -287,12 +289,12 @@ internal sealed class MainForm : Form
         int right = _saveNick.Right;
         // Only ever widens. The designed width is the floor, and larger type gets its text width
         // plus 28 logical pixels of padding.
-        _saveNick.Width = Math.Max(_saveNick.Width, want.Width + LogicalToDeviceUnits(28));
+        _saveNick.Width = Math.Max(_saveNick.Width, want.Width + (int)(28 * AutoScaleFactor.Width));
         _saveNick.Left = right - _saveNick.Width;
         // At 96 DPI the button's left is 436 and the field starts at 24, so 436 - 24 - 12 leaves
         // the designed 400. The field never drops below 160 logical pixels however wide the button
         // grows.
-        _nick.Width = Math.Max(LogicalToDeviceUnits(160), _saveNick.Left - _nick.Left - LogicalToDeviceUnits(12));
+        _nick.Width = Math.Max((int)(160 * AutoScaleFactor.Width), _saveNick.Left - _nick.Left - (int)(12 * AutoScaleFactor.Width));
     }
 
     static Label Heading(string text, int y) => new() { Text = text.ToUpperInvariant(), Location = new Point(24, y), AutoSize = true, ForeColor = Muted, Font = new Font("Segoe UI Semibold", 9.5F) };
@@ -515,7 +517,7 @@ internal sealed class MainForm : Form
             {
                 nickname = me.Nickname, finds = me.Finds, rank = me.Rank, founding = me.Founding,
                 place = me.Place,
-                sent = me.Sent, waiting = me.Waiting, lastcheck = me.LastCheck,
+                sent = me.Sent, waiting = me.Waiting, lastCheck = me.LastCheck,
             });
             _state.Save();
             Ui(() => ShowMe(me));

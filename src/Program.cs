@@ -171,9 +171,9 @@ static class Program
             // An unknown sample name leaves LastMe null, so the card shows "no badge yet".
             state.LastMe = sample switch
             {
-                "founding" => JsonSerializer.Serialize(new { name = "Swiftpaw", finds = 312, rank = "tracker", founding = true, sent = 3, waiting = 14, place = 2 }),
-                "trailblazer" => JsonSerializer.Serialize(new { name = "Swiftpaw", finds = 6120, rank = "trailblazer", founding = true, sent = 1, waiting = 96, place = 0 }),
-                "kit" => JsonSerializer.Serialize(new { name = (string?)null, finds = 7, rank = "kit", founding = false, sent = 41, waiting = 2, place = 1 }),
+                "founding" => JsonSerializer.Serialize(new { nickname = "Swiftpaw", finds = 312, rank = "tracker", founding = true, sent = 3, waiting = 14, place = 2 }),
+                "trailblazer" => JsonSerializer.Serialize(new { nickname = "Swiftpaw", finds = 6120, rank = "trailblazer", founding = true, sent = 1, waiting = 96, place = 0 }),
+                "kit" => JsonSerializer.Serialize(new { nickname = (string?)null, finds = 7, rank = "kit", founding = false, sent = 41, waiting = 2, place = 1 }),
                 _ => null,
             };
         }
@@ -194,6 +194,27 @@ static class Program
         using var bmp = new Bitmap(form.Width, form.Height);
         // DrawToBitmap captures the window even though it sits off-screen.
         form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height));
+        // Mono's DrawToBitmap paints only the control itself, so each visible child, and its
+        // children, is drawn in at its place, counted from the window's client area.
+        using (var g = Graphics.FromImage(bmp))
+        {
+            void DrawChildren(Control parent, Point at)
+            {
+                foreach (Control c in parent.Controls)
+                {
+                    if (!c.Visible || c.Width <= 0 || c.Height <= 0) continue;
+                    var place = new Point(at.X + c.Left, at.Y + c.Top);
+                    using (var part = new Bitmap(c.Width, c.Height))
+                    {
+                        c.DrawToBitmap(part, new Rectangle(Point.Empty, c.Size));
+                        g.DrawImage(part, place);
+                    }
+                    DrawChildren(c, place);
+                }
+            }
+            var client = form.RectangleToScreen(form.ClientRectangle).Location;
+            DrawChildren(form, new Point(client.X - form.Left, client.Y - form.Top));
+        }
         bmp.Save(outFile, System.Drawing.Imaging.ImageFormat.Png);
         Console.WriteLine("wrote " + outFile);
         return 0;

@@ -175,6 +175,8 @@ sealed class Tray : IDisposable
         // The timers go first so no tick can touch the icon after it is disposed.
         _flash.Dispose(); _hover.Dispose();
         _icon.Visible = false; _icon.Dispose(); _menu.Dispose();
-        _lit.Dispose(); DestroyIcon(_litHandle);
+        _lit.Dispose();
+        // Mono has no user32, and no handle of its own to free.
+        try { DestroyIcon(_litHandle); } catch (EntryPointNotFoundException) { }
     }
 }
