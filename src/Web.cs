@@ -22,7 +22,7 @@ internal static class Web
         // seconds would cut uploads short.
         Http = new HttpClient(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(5), AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate })
         {
-            BaseAddress = new Uri(AppInfo.Site),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("FOXTROT_HELPER_SITE") ?? AppInfo.Site),
             Timeout = Timeout.InfiniteTimeSpan
         };
         Http.DefaultRequestHeaders.UserAgent.ParseAdd("FoxTrotHelper/" + AppInfo.Version);
