@@ -222,7 +222,9 @@ internal sealed class MainForm : Form
                 // background, with the current pause passed along.
                 _ = _sender.Flush(_state.Paused, _stop.Token);
             };
+            _live.Start();
             _liveTick.Tick += async (_, _) => { await _sender.Flush(_state.Paused, _stop.Token); ShowLive(); };
+            _liveTick.Start();
         }
 
         try
@@ -237,6 +239,9 @@ internal sealed class MainForm : Form
 
         ShowLive();
         _tick.Tick += async (_, _) => await Tick();
+        _tick.Start();
+        // The first start asks once whether to start with Windows, before the first pass.
+        if (!_state.StartupChosen) Shown += (_, _) => AskStartup();
         Shown += async (_, _) => await Pass();
 
         FormClosing += (_, e) =>
@@ -360,6 +365,29 @@ internal sealed class MainForm : Form
         Activate();
         // Deliberately opened again: that is the one thing that breaks the remembered hide.
         if (_state.StartHidden) { _state.StartHidden = false; _state.Save(); }
+    }
+
+    // A Helper left hidden starts hidden: its first show only makes the window's handle, so the fox
+    // by the clock can bring it back (ShowWindow). Without a tray, as HideWindow does, it minimises.
+    protected override void SetVisibleCore(bool value)
+    {
+        if (value && _state.StartHidden && !IsHandleCreated)
+        {
+            if (_tray == null) WindowState = FormWindowState.Minimized;
+            else { CreateHandle(); value = false; }
+        }
+        base.SetVisibleCore(value);
+    }
+
+    // Asked once: the answer is kept whatever it is, so the question never comes again. A changed
+    // check box goes through Startup.Set in its own handler; an unchanged one already matches.
+    void AskStartup()
+    {
+        _startup.Checked = MessageBox.Show(this,
+            "Start the FoxTrot Helper with Windows? It waits in the taskbar, with a fox by the clock, and keeps sending your notes.",
+            "FoxTrot Helper", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+        _state.StartupChosen = true;
+        _state.Save();
     }
 
     void HideWindow()

@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using System.Text.Json;
-using FoxTrotHelper;
 using Xunit;
 
 namespace FoxTrotHelper.Tests;
@@ -42,58 +40,26 @@ public class Commands
         Assert.Contains("no FoxTrot notes found", output);
         Assert.False(File.Exists(Path.Combine(home, "payload.json")));
     }
-}
 
-// A home folder for one run of the Helper, with a game folder in it when asked.
-static class Home
-{
-    public static string Make()
+    [Fact]
+    public void PictureDrawsTheWindowsControlsAndTheSamplesNickname()
     {
-        var home = Path.Combine(Path.GetTempPath(), "foxtrot-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
-        return home;
+        var home = Home.Make();
+
+        Assert.Equal(0, Home.Run(home, "--picture", "none.png").code);
+        Assert.Equal(0, Home.Run(home, "--picture", "founding.png", "founding").code);
+
+        using var none = new Bitmap(Path.Combine(home, "none.png"));
+        using var founding = new Bitmap(Path.Combine(home, "founding.png"));
+        var colours = new HashSet<int>();
+        for (var y = 0; y < none.Height; y += 3)
+            for (var x = 0; x < none.Width; x += 3)
+                colours.Add(none.GetPixel(x, y).ToArgb());
+        Assert.True(colours.Count > 10, "the picture is the bare background");
+        // The nickname field (24,318 at 96 DPI): "Swiftpaw" with the founding sample, empty without one.
+        Assert.NotEqual(Pixels(none, new Rectangle(24, 318, 400, 34)), Pixels(founding, new Rectangle(24, 318, 400, 34)));
     }
 
-    public static string Notes(string id, int batch, long saved, bool on = true) =>
-        $"FoxTrotNotes = {{\n[\"id\"] = \"{id}\",\n[\"batch\"] = {batch},\n[\"saved\"] = {saved},\n[\"on\"] = {(on ? "true" : "false")},\n" +
-        "[\"npc\"] = {\n[6510] = { \"Bloodpetal Flayer\", 51, },\n},\n[\"item\"] = {\n[11018] = { \"Un'Goro Soil\", 1, },\n},\n}\n";
-
-    // A game install with its FoxTrot add-on and one notes file per account; gives the install's folder.
-    public static string Game(string home, params (string account, string notes)[] accounts)
-    {
-        var game = Path.Combine(home, "World of Warcraft");
-        Directory.CreateDirectory(Path.Combine(game, "_retail_", "Interface", "AddOns", "FoxTrot"));
-        File.WriteAllText(Path.Combine(game, "_retail_", "Interface", "AddOns", "FoxTrot", "FoxTrot.toc"), "## Title: FoxTrot\n");
-        foreach (var (account, notes) in accounts)
-        {
-            var saved = Path.Combine(game, "_retail_", "WTF", "Account", account, "SavedVariables");
-            Directory.CreateDirectory(saved);
-            File.WriteAllText(Path.Combine(saved, "FoxTrot.lua"), notes);
-        }
-        return game;
-    }
-
-    public static void State(string home, object state)
-    {
-        var root = Path.Combine(home, ".local", "share", "FoxTrot Helper");
-        Directory.CreateDirectory(root);
-        File.WriteAllText(Path.Combine(root, "state.json"), JsonSerializer.Serialize(state));
-    }
-
-    public static (int code, string output) Run(string home, params string[] args)
-    {
-        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FoxTrotHelper.exe");
-        var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-        {
-            WorkingDirectory = home,
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-        };
-        start.EnvironmentVariables["HOME"] = home;
-        start.EnvironmentVariables.Remove("XDG_DATA_HOME");
-        using var p = Process.Start(start)!;
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return (p.ExitCode, output);
-    }
+    static string Pixels(Bitmap b, Rectangle r) =>
+        string.Join(",", Enumerable.Range(r.Top, r.Height).SelectMany(y => Enumerable.Range(r.Left, r.Width).Select(x => b.GetPixel(x, y).ToArgb())));
 }
