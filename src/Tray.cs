@@ -176,7 +176,7 @@ sealed class Tray : IDisposable
         _flash.Dispose(); _hover.Dispose();
         _icon.Visible = false; _icon.Dispose(); _menu.Dispose();
         _lit.Dispose();
-        // Mono has no user32, and no handle of its own to free.
+        // Mono has no user32 to free it with.
         try { DestroyIcon(_litHandle); } catch (EntryPointNotFoundException) { }
     }
 }
