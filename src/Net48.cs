@@ -15,13 +15,13 @@ static class Net48
     extension(TextBox box)
     {
         /// <summary>net48's TextBox draws no placeholder; the hint is kept for screen readers.</summary>
-        public string PlaceholderText { get => box.AccessibleDescription; set => box.AccessibleDescription = value; }
+        public string PlaceholderText { set => box.AccessibleDescription = value; }
     }
 
     extension(FolderBrowserDialog dialog)
     {
         /// <summary>net48's dialog always shows the description inside it, never as its title.</summary>
-        public bool UseDescriptionForTitle { get => false; set { } }
+        public bool UseDescriptionForTitle { set { } }
     }
 
     extension(DirectoryInfo info)

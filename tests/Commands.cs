@@ -16,7 +16,7 @@ public class Commands
     public void DumpWritesThePayloadOfTheChosenGameFolder()
     {
         var home = Home.Make();
-        var game = Home.Game(home, ("ONE", Home.Notes("y4cpkrj7wxh1jbr1", 3, 1796664465)));
+        var game = Home.Game(home, Home.Notes("y4cpkrj7wxh1jbr1", 3, 1796664465));
         Home.State(home, new { GameFolder = game });
 
         var (code, output) = Home.Run(home, "--dump", "payload.json");

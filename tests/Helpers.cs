@@ -25,29 +25,26 @@ static class Home
         string.Concat(Enumerable.Range(0, creatures).Select(i => $"[{6510 + i}] = {{ \"Bloodpetal Flayer\", 51, }},\n")) +
         "},\n[\"item\"] = {\n[11018] = { \"Un'Goro Soil\", 1, },\n},\n}\n";
 
-    // A game install with its FoxTrot add-on and one notes file per account; gives the install's folder.
-    public static string Game(string home, params (string account, string notes)[] accounts)
+    // A game install with its FoxTrot add-on and one account's notes; gives the install's folder.
+    public static string Game(string home, string notes)
     {
         var game = Path.Combine(home, "World of Warcraft");
         Directory.CreateDirectory(AddOn(game));
         File.WriteAllText(Path.Combine(AddOn(game), "FoxTrot.toc"), "## Title: FoxTrot\n");
-        foreach (var (account, notes) in accounts)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(NotesFile(game, account))!);
-            WriteNotes(game, account, notes);
-        }
+        Directory.CreateDirectory(Path.GetDirectoryName(NotesFile(game))!);
+        WriteNotes(game, notes);
         return game;
     }
 
     public static string AddOn(string game) => Path.Combine(game, "_retail_", "Interface", "AddOns", "FoxTrot");
 
-    public static string NotesFile(string game, string account) => Path.Combine(game, "_retail_", "WTF", "Account", account, "SavedVariables", "FoxTrot.lua");
+    static string NotesFile(string game) => Path.Combine(game, "_retail_", "WTF", "Account", "WOW1", "SavedVariables", "FoxTrot.lua");
 
     // As the game saves them; the time stamp moves on even within the same second.
-    public static void WriteNotes(string game, string account, string notes)
+    public static void WriteNotes(string game, string notes)
     {
-        File.WriteAllText(NotesFile(game, account), notes);
-        File.SetLastWriteTimeUtc(NotesFile(game, account), DateTime.UtcNow.AddSeconds(Interlocked.Increment(ref _writes)));
+        File.WriteAllText(NotesFile(game), notes);
+        File.SetLastWriteTimeUtc(NotesFile(game), DateTime.UtcNow.AddSeconds(Interlocked.Increment(ref _writes)));
     }
 
     static int _writes;

@@ -15,7 +15,7 @@ public class SiteJobs
     [Fact]
     public async Task APassSendsABatchWritesItsReceiptAndTheNextFindsNothingNew()
     {
-        var game = Home.Game(Home.Make(), ("WOW1", Home.Notes(Id, 1, 1796664465)));
+        var game = Home.Game(Home.Make(), Home.Notes(Id, 1, 1796664465));
         var state = new State { GameFolder = game };
         var sync = new Sync(state);
 
@@ -44,7 +44,7 @@ public class SiteJobs
     public async Task TheBadgesNumbersComeBackFromMeAfterASend()
     {
         HelperKey.Forget();
-        var game = Home.Game(Home.Make(), ("WOW1", Home.Notes("b4dg3n0mb3rs01", 1, 1796664465, creatures: 59)));
+        var game = Home.Game(Home.Make(), Home.Notes("b4dg3n0mb3rs01", 1, 1796664465, creatures: 59));
         Assert.Equal(1, await new Sync(new State { GameFolder = game }).RunOnce(None));
 
         var me = await Web.Me(None);
@@ -56,7 +56,7 @@ public class SiteJobs
     [Fact]
     public async Task ForgetLeavesAFreshAccountAndANewKey()
     {
-        var game = Home.Game(Home.Make(), ("WOW1", Home.Notes("f0rg3tt3st0001", 1, 1796664465)));
+        var game = Home.Game(Home.Make(), Home.Notes("f0rg3tt3st0001", 1, 1796664465));
         await new Sync(new State { GameFolder = game }).RunOnce(None);
         await Web.SetNickname("Swiftpaw", None);
         var key = HelperKey.Get();
@@ -110,7 +110,7 @@ public class SiteJobs
     public void OnceRetriesWhenTheReceiptDoesNotMatchWhatWasSent()
     {
         var home = Home.Make();
-        var game = Home.Game(home, ("WOW1", Home.Notes(Id, 1, 1796664465)));
+        var game = Home.Game(home, Home.Notes(Id, 1, 1796664465));
         Home.State(home, new { GameFolder = game });
         var address = "http://127.0.0.1:" + Home.FreePort();
         using var site = new HttpListener();
@@ -138,7 +138,7 @@ public class SiteJobs
     public void OnceRetriesWhenTheSiteCannotBeReached()
     {
         var home = Home.Make();
-        Home.State(home, new { GameFolder = Home.Game(home, ("WOW1", Home.Notes(Id, 1, 1796664465))) });
+        Home.State(home, new { GameFolder = Home.Game(home, Home.Notes(Id, 1, 1796664465)) });
 
         var (code, output) = Home.RunAgainst(home, "http://127.0.0.1:" + Home.FreePort(), "--once");
 
