@@ -90,10 +90,10 @@ sealed class BadgeCard : Control
             return ("No badge yet", lines, null);
         }
 
-        // The shown rank must be one of the Ranks keys, or this lookup throws
-        // KeyNotFoundException. With no rank, or "kit" while founding, the card shows the Founding
-        // Fox look. Any higher rank keeps its own look even when founding.
-        var look = Ranks[m.Rank == null || m.Rank == "kit" && m.Founding ? "founding" : m.Rank];
+        // With no rank, or "kit" while founding, the card shows the Founding Fox look. Any higher
+        // rank keeps its own look even when founding. A rank not among the Ranks keys shows under
+        // its own word, with the placeholder for its missing picture.
+        var look = Ranks.GetValueOrDefault(m.Rank == null || m.Rank == "kit" && m.Founding ? "founding" : m.Rank) ?? new Look(m.Rank!, m.Rank!);
         // A null place leaves out the leaderboard part, e.g. "312 checked finds  ·  2nd on the
         // leaderboard".
         var lines2 = new List<string> { $"{m.Finds:N0} checked find{(m.Finds == 1 ? "" : "s")}" + (m.Place is { } place ? "  ·  " + Ordinal(place) + " on the leaderboard" : "") };

@@ -467,6 +467,8 @@ internal sealed class LiveReader : IDisposable
     public void Dispose()
     {
         _timer.Dispose();
+        // A tick still running keeps the bitmaps until it ends; none starts after this.
+        SpinWait.SpinUntil(() => Interlocked.Exchange(ref _busy, 1) == 0);
         _full?.Dispose();
         _small?.Dispose();
     }

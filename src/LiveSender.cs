@@ -77,8 +77,9 @@ internal sealed class LiveSender
             try
             {
                 await Web.SendLive(batch, stop).ConfigureAwait(false);
+                // Only the batch's own finds go: Add may have dropped some of them from the front.
                 lock (_gate)
-                    _queue.RemoveRange(0, Math.Min(batch.Count, _queue.Count));
+                    _queue.RemoveAll(f => batch.Exists(b => ReferenceEquals(b, f)));
                 LastSent = DateTime.Now;
                 LastProblem = null;
                 _fails = 0;

@@ -98,9 +98,9 @@ internal static class LuaSaved
                 return Table(depth);
             if (c == '"' || c == '\'')
                 return Str();
-            // This branch only sees text starting with something other than a letter, digit or
-            // underscore, such as a minus sign.
-            var word = Ident();
+            // This branch only sees text starting with a digit or with something other than a
+            // letter or underscore, such as a minus sign, so 1.5 and 1e-05 are read whole.
+            var word = char.IsDigit(c) ? null : Ident();
             if (word is null)
             {
                 // a bare number

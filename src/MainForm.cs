@@ -615,6 +615,7 @@ internal sealed class MainForm : Form
             _state.Save();
             _nick.Text = "";
             _nickMsg.Text = NickHint;
+            _me = null;
             _badge.SetMe(null);
             _stage.Text = "Deleted. Everything this Helper had sent is gone from helper-site.example.";
             Log.Write("forget: deleted everything this Helper had sent");

@@ -84,7 +84,7 @@ internal static class Web
             string body = await res.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
             using var doc = Parse(body);
             if (!res.IsSuccessStatusCode) throw new WebFailure(ErrorOf(doc, res.StatusCode));
-            JsonElement? rec = doc?.RootElement.GetProperty("receipt");
+            JsonElement? rec = doc?.RootElement is { ValueKind: JsonValueKind.Object } root && root.TryGetProperty("receipt", out var r) ? r : null;
             if (rec is null) throw new WebFailure("the website's answer had no receipt");
             return new Receipt(rec.Value.GetProperty("id").GetString() ?? "", rec.Value.GetProperty("batch").GetInt32(), rec.Value.GetProperty("saved").GetInt64());
         }
@@ -112,9 +112,9 @@ internal static class Web
             using var res = await Http.SendAsync(req, cts.Token).ConfigureAwait(false);
             string body = await res.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
             using var doc = Parse(body);
-            // A success whose body is not json is still a failure, since MeFrom needs a root
-            // element.
-            if (!res.IsSuccessStatusCode || doc is null) throw new WebFailure(ErrorOf(doc, res.StatusCode));
+            // A success whose body is not a json object is still a failure, since MeFrom needs an
+            // object at the root.
+            if (!res.IsSuccessStatusCode || doc?.RootElement.ValueKind != JsonValueKind.Object) throw new WebFailure(ErrorOf(doc, res.StatusCode));
             return MeFrom(doc.RootElement);
         }
         catch (OperationCanceledException) when (!stop.IsCancellationRequested)
@@ -152,7 +152,7 @@ internal static class Web
             using var res = await Http.SendAsync(req, cts.Token).ConfigureAwait(false);
             string answer = await res.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
             using var doc = Parse(answer);
-            if (!res.IsSuccessStatusCode || doc is null) throw new WebFailure(ErrorOf(doc, res.StatusCode));
+            if (!res.IsSuccessStatusCode || doc?.RootElement.ValueKind != JsonValueKind.Object) throw new WebFailure(ErrorOf(doc, res.StatusCode));
             return doc.RootElement.TryGetProperty("nickname", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null;
         }
         catch (OperationCanceledException) when (!stop.IsCancellationRequested)

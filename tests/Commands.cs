@@ -16,7 +16,7 @@ public class Commands
     public void DumpWritesThePayloadOfTheChosenGameFolder()
     {
         var home = Home.Make();
-        var game = Home.Game(home, Home.Notes("y4cpkrj7wxh1jbr1", 3, 1796664465));
+        var game = Home.Game(home, Home.Notes("y4cpkrj7wxh1jbr1", 3, 1796664465).Replace(" 51,", " 51.5, 2e-05,"));
         Home.State(home, new { GameFolder = game });
 
         var (code, output) = Home.Run(home, "--dump", "payload.json");
@@ -26,7 +26,9 @@ public class Commands
         using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(home, "payload.json")));
         var notes = doc.RootElement.GetProperty("notes");
         Assert.Equal("y4cpkrj7wxh1jbr1", notes.GetProperty("id").GetString());
-        Assert.Equal("Bloodpetal Flayer", notes.GetProperty("npc").GetProperty("6510")[0].GetString());
+        var npc = notes.GetProperty("npc").GetProperty("6510");
+        Assert.Equal("Bloodpetal Flayer", npc[0].GetString());
+        Assert.Equal((3, 51.5, 2e-05), (npc.GetArrayLength(), npc[1].GetDouble(), npc[2].GetDouble()));
     }
 
     [Fact]
