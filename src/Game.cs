@@ -135,8 +135,8 @@ static class Game
     {
         try
         {
-            // 64L << 20 = 67,108,864 bytes; a larger file is reported, not parsed.
-            if (new FileInfo(file).Length > 64L << 20)
+            // A file larger than MaxFileBytes (64 MiB) is reported, not parsed.
+            if (new FileInfo(file).Length > LuaSaved.MaxFileBytes)
                 return new NoteSet { File = file, Label = label, Problem = "the saved file is unexpectedly large" };
             string text;
             // Sharing ReadWrite and Delete lets the file be read while the game holds it open or
@@ -199,7 +199,7 @@ static class Game
         using (var w = new Utf8JsonWriter(stream))
         {
             w.WriteStartObject();
-            w.WriteString("app", "1.1.7");
+            w.WriteString("app", AppInfo.Version);
             w.WritePropertyName("notes"); Json(w, set.Notes, 0);
             w.WritePropertyName("reports");
             // Reports that are not a table, such as a number or a string, go out as [].

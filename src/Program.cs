@@ -60,7 +60,7 @@ static class Program
             Application.EnableVisualStyles();
             // This must run before any window is created.
             Application.SetCompatibleTextRenderingDefault(false);
-            Log.Write("start: FoxTrot Helper 1.1.7 (build 7)");
+            Log.Write($"start: {AppInfo.Name} {AppInfo.Version} (build {AppInfo.Build})");
             var state = State.Load();
             using var form = new MainForm(state, args.Contains("--minimized"));
 

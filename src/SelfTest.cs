@@ -48,7 +48,7 @@ internal static class SelfTest
         using var doc = System.Text.Json.JsonDocument.Parse(Game.Payload(n));
         var root = doc.RootElement.GetProperty("notes");
 
-        Check("app version is sent", doc.RootElement.GetProperty("app").GetString() == "1.1.7");
+        Check("app version is sent", doc.RootElement.GetProperty("app").GetString() == AppInfo.Version);
         Check("an npc entry becomes a list", root.GetProperty("npc").GetProperty("6510") is { ValueKind: System.Text.Json.JsonValueKind.Array } npc && npc[0].GetString() == "Bloodpetal Flayer" && npc[1].GetInt32() == 51);
         // The npc table's only key is 6510, not 1, so it cannot be a list and must go out as an
         // object.

@@ -161,7 +161,7 @@ sealed class Tray : IDisposable
             // 7..16, reaching the corner.
             int d = Math.Max(7, canvas.Width / 2);
             var dot = new Rectangle(canvas.Width - d, canvas.Height - d, d - 1, d - 1);
-            using var ring = new SolidBrush(Color.FromArgb(15, 27, 28));
+            using var ring = new SolidBrush(MainForm.Deep);
             using var fill = new SolidBrush(MainForm.Green);
             g.FillEllipse(ring, Rectangle.Inflate(dot, 1, 1));
             g.FillEllipse(fill, dot);
