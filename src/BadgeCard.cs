@@ -122,7 +122,7 @@ sealed class BadgeCard : Control
         var (heading, lines, look) = Lines();
 
         // Fill the strip: the badge grows with the window, capped so the text never squeezes.
-        var k = Math.Min(base.Height / 170f, base.Width / 592f);
+        var k = Math.Min(Height / 170f, Width / 592f);
         // k is 1 at 592×170. At 900×340, k = min(2, 1.52) = 1.52 and the badge is 228 px.
         var side = (int)(150f * k);
         // The badge sits 12k from the left edge, centred vertically.

@@ -159,7 +159,7 @@ static class Game
                 Id = id != null && IdShape.IsMatch(id) ? id : null,
                 Batch = Whole(notes.GetValueOrDefault("batch")),
                 Saved = notes.GetValueOrDefault("saved") is double v && v is > 0 and < 1e11 ? (long)v : 0,
-                On = !(notes.GetValueOrDefault("on") is bool b ? !b : false),
+                On = notes.GetValueOrDefault("on") is not false,
                 Count = Count(notes),
                 Notes = notes,
                 Reports = reports

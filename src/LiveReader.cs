@@ -127,7 +127,7 @@ internal sealed class LiveReader : IDisposable
             if (_box is Point at && CaptureBox(origin, at) && MarksAt(_smallPx, _small!.Width, _small.Height, 0, MarkRow * _sq, _sq))
             {
                 LastBoxSeen = now;
-                if (ReadStrip(_smallPx, _small.Width, _small.Height, _sq) is var strip && strip is (int seqB, byte[] dataB))
+                if (ReadStrip(_smallPx, _small.Width, _small.Height, _sq) is (int seqB, byte[] dataB))
                     Handle(seqB, dataB);
                 return;
             }
@@ -147,7 +147,7 @@ internal sealed class LiveReader : IDisposable
                 _box = p;
                 _sq = q;
                 LastBoxSeen = now;
-                if (ReadStrip(_fullPx, _full.Width, _full.Height, _sq, p.X, p.Y) is var s && s is (int seqF, byte[] dataF))
+                if (ReadStrip(_fullPx, _full.Width, _full.Height, _sq, p.X, p.Y) is (int seqF, byte[] dataF))
                     Handle(seqF, dataF);
             }
         }

@@ -110,7 +110,7 @@ internal static class LuaSaved
                 if (i == start)
                     throw new InvalidDataException($"unexpected '{c}' in saved data");
                 // Text made of number characters that still does not parse becomes 0.
-                return double.TryParse(s[start..i], NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? (object)n : 0d;
+                return double.TryParse(s[start..i], NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0d;
             }
             return word switch
             {
