@@ -21,7 +21,7 @@ internal static class LuaSaved
     /// </summary>
     public static Dictionary<string, object?> Parse(string text)
     {
-        var p = new P(text);
+        var p = new Parser(text);
         var vars = new Dictionary<string, object?>();
         while (true)
         {
@@ -39,7 +39,7 @@ internal static class LuaSaved
         return vars;
     }
 
-    sealed class P(string text)
+    sealed class Parser(string text)
     {
         string s = text;
         int i;

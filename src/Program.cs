@@ -11,8 +11,8 @@ static class Program
     static int Main(string[] args)
     {
         // Only the first argument picks a diagnostic; anything else starts the normal window.
-        var test = args.Length > 0 && args[0] is "--test" or "--dump" or "--picture" or "--once";
-        if (test)
+        var diagnostic = args.Length > 0 && args[0] is "--test" or "--dump" or "--picture" or "--once";
+        if (diagnostic)
         {
             // Attach to the parent's console for any diagnostic command, so the output appears there.
             // Mono has no kernel32: there the output already goes to the console it was started from.

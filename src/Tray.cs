@@ -152,8 +152,8 @@ sealed class Tray : IDisposable
         var size = System.Windows.Forms.SystemInformation.SmallIconSize;
         // Asks for the small-icon size so the dot is drawn in proportion to the image the tray
         // actually shows.
-        using var base_ = new Icon(icon, size);
-        using var canvas = base_.ToBitmap();
+        using var small = new Icon(icon, size);
+        using var canvas = small.ToBitmap();
         using (var g = Graphics.FromImage(canvas))
         {
             g.SmoothingMode = SmoothingMode.AntiAlias;
