@@ -80,14 +80,14 @@ internal static class SelfTest
             ["bad\"] = os.exit() --"] = new() { Batch = 1, Saved = 1, At = DateTime.UtcNow },
         };
         // The second argument is the helper's own time, written back as FoxTrotHelperAt.
-        var shown = Game.SentLua(recs, 1796665000);
-        var back = LuaSaved.Parse(shown);
-        var one = back["FoxTrotSent"] as Dictionary<object, object>;
-        Check("receipt reads back as Lua", back["FoxTrotHelperAt"] is double at && at == 1796665000 && one != null);
-        Check("receipt carries batch and save time", one!["y4cpkrj7wxh1jbr1"] is Dictionary<object, object> t && (double)t["batch"] == 3 && (double)t["saved"] == 1796664465);
+        var lua = Game.SentLua(recs, 1796665000);
+        var back = LuaSaved.Parse(lua);
+        var sent = back["FoxTrotSent"] as Dictionary<object, object>;
+        Check("receipt reads back as Lua", back["FoxTrotHelperAt"] is double at && at == 1796665000 && sent != null);
+        Check("receipt carries batch and save time", sent!["y4cpkrj7wxh1jbr1"] is Dictionary<object, object> t && (double)t["batch"] == 3 && (double)t["saved"] == 1796664465);
         // Only the plain id is written; the one carrying quotes and code is dropped, so one entry
         // comes back.
-        Check("an id that is not a plain id is left out", one!.Count == 1 && !shown.Contains("os.exit"));
+        Check("an id that is not a plain id is left out", sent!.Count == 1 && !lua.Contains("os.exit"));
 
         // The file itself: written when missing or stale, left alone when
         // already right.
@@ -130,14 +130,13 @@ internal static class SelfTest
         {
             var (px, w, h) = Screen(700, 400, 431, 233, sq, rec.ToArray(), 17, fennecToo: true);
             var hit = LiveReader.Find(px, w, h);
-            // Item1 is the box's top-left corner and Item2 the square size; Fennec's box is also
-            // drawn, at 20,20.
-            Check($"finds FoxTrot's box by its marks ({sq} px squares), not Fennec's", hit is { } found && found.Item1 == new Point(431, 233) && found.Item2 == sq);
-            var got = hit is not { } box ? null : LiveReader.ReadStrip(px, w, h, box.Item2, box.Item1.X, box.Item1.Y);
-            Check($"reads the strip back byte for byte ({sq} px squares)", got is { } read && read.Item1 == 17 && read.Item2.SequenceEqual(rec));
+            // Fennec's box is also drawn, at 20,20.
+            Check($"finds FoxTrot's box by its marks ({sq} px squares), not Fennec's", hit is { } found && found.at == new Point(431, 233) && found.sq == sq);
+            var got = hit is not { } box ? null : LiveReader.ReadStrip(px, w, h, box.sq, box.at.X, box.at.Y);
+            Check($"reads the strip back byte for byte ({sq} px squares)", got is { } read && read.seq == 17 && read.data.SequenceEqual(rec));
             if (got is not null)
             {
-                var finds = LiveReader.Parse(got.Value.Item2);
+                var finds = LiveReader.Parse(got.Value.data);
                 Check("three finds, with their zone", finds.Count == 3 && finds.All(f => f.Zone == "Un'Goro Crater"));
                 Check("a creature keeps its level", finds[0] is { Kind: "npc", Key: "6510", Name: "Bloodpetal Flayer", Value: 51 });
                 Check("a flight route keeps both names", finds[1].Key == "Marshal's Refuge>Gadgetzan" && finds[1].Value is null);
@@ -149,8 +148,8 @@ internal static class SelfTest
         var bad = Screen(700, 400, 100, 100, 2, rec.ToArray(), seq: 5, fennecToo: false, spoil: true);
         // Cells 0 to 13 hold the fixed cells, sequence, length and sum, so the spoiled cell 40 is
         // a data cell.
-        var sets = LiveReader.Find(bad.px, bad.w, bad.h);
-        var frame = sets is not { } place ? null : LiveReader.ReadStrip(bad.px, bad.w, bad.h, place.Item2, place.Item1.X, place.Item1.Y);
+        var badBox = LiveReader.Find(bad.px, bad.w, bad.h);
+        var frame = badBox is not { } place ? null : LiveReader.ReadStrip(bad.px, bad.w, bad.h, place.sq, place.at.X, place.at.Y);
         Check("a strip with one wrong square is refused (check sum)", frame is null);
 
         // Fennec alone, marks included: it must not be mistaken for FoxTrot.
@@ -185,27 +184,27 @@ internal static class SelfTest
         if (fennecToo) Fennec(px, w, 20, 20);
 
         // The marks: green, red and blue, at both ends of row ten.
-        var right = new[] { (0, 255, 0), (255, 0, 0), (0, 0, 255) };
+        var marks = new[] { (0, 255, 0), (255, 0, 0), (0, 0, 255) };
         for (var i = 0; i < 3; i++)
         {
             // Marks sit in columns 0 to 2 and 61 to 63 of grid row ten, so both ends fall inside
             // the 64-cell width.
-            Cell(bx + i * sq, by + 10 * sq, right[i].Item1, right[i].Item2, right[i].Item3, px, w, sq);
-            Cell(bx + (61 + i) * sq, by + 10 * sq, right[i].Item1, right[i].Item2, right[i].Item3, px, w, sq);
+            Cell(bx + i * sq, by + 10 * sq, marks[i].Item1, marks[i].Item2, marks[i].Item3, px, w, sq);
+            Cell(bx + (61 + i) * sq, by + 10 * sq, marks[i].Item1, marks[i].Item2, marks[i].Item3, px, w, sq);
         }
 
         // Eight fixed cells first, as FoxTrot draws them.
         var cells = new List<(int, int, int)>();
-        foreach (var bit in new[] { (3, 1, 0), (0, 1, 3), (0, 0, 0), (3, 3, 3), (1, 1, 1), (2, 2, 2), (3, 1, 0), (0, 1, 3) })
-            cells.Add(bit);
-        int a = 0, bSum = 0;
+        foreach (var cell in new[] { (3, 1, 0), (0, 1, 3), (0, 0, 0), (3, 3, 3), (1, 1, 1), (2, 2, 2), (3, 1, 0), (0, 1, 3) })
+            cells.Add(cell);
+        int sum1 = 0, sum2 = 0;
         // Two running sums, each kept modulo 255, in the manner of Fletcher's checksum.
-        void take(int x) { a = (a + x) % 255; bSum = (bSum + a) % 255; }
+        void take(int x) { sum1 = (sum1 + x) % 255; sum2 = (sum2 + sum1) % 255; }
         // The check sum runs over the sequence number, the length and the data.
         take(seq); take(rec.Length >> 8); take(rec.Length & 0xFF);
         foreach (var x in rec) take(x);
         // At most 254 * 256 + 254 = 65278, so the sum fits in 16 bits.
-        var sum = bSum * 256 + a;
+        var sum = sum2 * 256 + sum1;
         // Each cell carries 6 bits as three 2-bit levels: 27 gives (1, 2, 3).
         void put(int v) => cells.Add((v / 16 % 4, v / 4 % 4, v % 4));
         put(seq);
